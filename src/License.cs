@@ -104,7 +104,7 @@ internal static class License
                 HttpStatusCode.NotFound => "That key wasn't found. Check it against the one on your thank-you page.",
                 HttpStatusCode.Gone => "That key was refunded, so it no longer works.",
                 HttpStatusCode.Conflict => "That key is already in use on 3 PCs, which is the most it covers.",
-                HttpStatusCode.TooManyRequests => "Too many tries. Wait a minute, then try again.",
+                (HttpStatusCode)429 => "Too many tries. Wait a minute, then try again.",
                 _ => "The license server couldn't check the key right now. Try again in a little while.",
             };
         }
@@ -114,8 +114,28 @@ internal static class License
         }
     }
 
-    static Task<HttpResponseMessage> Post(HttpClient http, string key) =>
-        http.PostAsync(Api + "/v1/activate", new StringContent(
+    /// <summary>
+    /// Now and then, in the background, asks the server whether the saved key is still good. A key
+    /// the server no longer knows is dropped; an unreachable server keeps it.
+    /// </summary>
+    public static async void Recheck()
+    {
+        Saved? saved;
+        try { saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(LicenseFile)); }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return; }
+        if (Key is null || saved is null || DateTime.UtcNow - saved.Checked < TimeSpan.FromDays(7)) return;
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+            var response = await Post(http, Key, "/v1/check");
+            if (response.IsSuccessStatusCode) Save(Key);
+            else if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Gone or HttpStatusCode.Conflict) Drop();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { }
+    }
+
+    static Task<HttpResponseMessage> Post(HttpClient http, string key, string path = "/v1/activate") =>
+        http.PostAsync(Api + path, new StringContent(
             JsonSerializer.Serialize(new Dictionary<string, string> { ["key"] = key, ["machine"] = Machine }),
             Encoding.UTF8, "application/json"));
 
@@ -178,7 +198,7 @@ internal static class License
         var parts = value!.Split('|');
         if (parts.Length == 4
             && int.TryParse(parts[1], out var videos) && int.TryParse(parts[2], out var playlists)
-            && Mac(string.Join('|', parts[..3])) == parts[3])
+            && Mac(string.Join("|", parts, 0, 3)) == parts[3])
             return parts[0] == Today ? (videos, playlists) : (0, 0);
 
         if (parts.Length == 3 && int.TryParse(parts[1], out var oldVideos) && Mac(parts[0] + "|" + parts[1]) == parts[2])

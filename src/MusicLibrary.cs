@@ -69,7 +69,7 @@ internal static class MusicLibrary
             var votes = g.Select(s => NameCleaner.OrderSignal(Raw(s), known)).ToList();
             var a = votes.Count(v => v is true);
             var b = votes.Count(v => v is false);
-            return a > b ? true : b > a ? false : null;
+            return a > b ? true : b > a ? false : (bool?)null;
         });
         var changes = new List<TidyChange>();
         foreach (var song in songs)
