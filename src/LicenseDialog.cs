@@ -12,7 +12,7 @@ internal class LicenseDialog : Form
     readonly Label message;
 
     /// <summary>Native pixels at this screen's DPI, from pixels at 96.</summary>
-    int S(int logical) => LogicalToDeviceUnits(logical);
+    int S(int logical) => this.Scaled(logical);
 
     public LicenseDialog()
     {

@@ -197,7 +197,7 @@ class MainForm : Form
     /// <summary>
     /// Scales a size meant for 96 DPI to this window's DPI; at 150% scaling S(20) gives 30 pixels.
     /// </summary>
-    int S(int logical) => LogicalToDeviceUnits(logical);
+    int S(int logical) => this.Scaled(logical);
 
     public MainForm(bool justInstalled = false)
     {

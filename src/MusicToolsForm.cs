@@ -32,10 +32,10 @@ class MusicToolsForm : Form
         Font = Theme.Font(9.5f);
         BackColor = Theme.Back;
         ForeColor = Theme.Text;
-        ClientSize = new Size(LogicalToDeviceUnits(720), LogicalToDeviceUnits(500));
+        ClientSize = new Size(this.Scaled(720), this.Scaled(500));
         StartPosition = FormStartPosition.CenterParent;
         Icon = Icon.FromHandle(Theme.Logo(64).GetHicon());
-        Padding = new Padding(LogicalToDeviceUnits(16));
+        Padding = new Padding(this.Scaled(16));
 
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Theme.Back };
         top.Controls.AddRange(new Control[] { choose, folderLabel });

@@ -35,7 +35,7 @@ static class NetFrameworkShims
             set
             {
                 box.Tag = value;
-                if (Type.GetType("Mono.Runtime") is null) box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, 1, value);
+                if (!Mono) box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, 1, value);
             }
         }
     }
@@ -45,6 +45,16 @@ static class NetFrameworkShims
         /// <summary>.NET Framework's dialog shows the description inside itself instead.</summary>
         public bool UseDescriptionForTitle { get => false; set { } }
     }
+
+    static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
+
+    /// <summary>
+    /// LogicalToDeviceUnits, which Mono's Windows Forms lacks; there the screen is taken as 96 DPI.
+    /// It sits in its own method so Mono never compiles the missing call.
+    /// </summary>
+    public static int Scaled(this Control control, int logical) => Mono ? logical : DeviceUnits(control, logical);
+
+    static int DeviceUnits(Control control, int logical) => control.LogicalToDeviceUnits(logical);
 
     public static bool Any(this MatchCollection matches, Func<Match, bool> predicate) => matches.Cast<Match>().Any(predicate);
 
