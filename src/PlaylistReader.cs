@@ -2,7 +2,8 @@
  * Reads a playlist or album from a music service's public page: Spotify's embed page and Apple
  * Music's own page both carry their track list as JSON inside a script tag. The vidpull.test host
  * answers with the list as plain JSON, for tests only. VIDPULL_MUSIC points every service at
- * another server, which gets the service's host as the first part of the path.
+ * another server, which gets the service's host as the first part of the path. A YouTube playlist
+ * is listed by yt-dlp.
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -57,6 +58,15 @@ static class PlaylistReader
                 .Select(t => new PlaylistTrack(t.GetProperty("title").GetString() ?? "", t.GetProperty("artist").GetString() ?? "",
                     t.GetProperty("seconds").GetDouble())).ToList();
             return new ReadPlaylist(list.RootElement.GetProperty("name").GetString() ?? "Test", "Test", tracks, false);
+        }
+        if (Links.IsYouTubePlaylist(url))
+        {
+            // yt-dlp lists the videos without extracting each, one line of list title, length and title apiece.
+            var args = Tools.CommonArgs();
+            args.AddRange(["--flat-playlist", "--yes-playlist", "--print", "%(playlist_title)s\t%(duration)s\t%(title)s", "--", url]);
+            var rows = (await Tools.Query(args, ct)).Split('\n').Select(l => l.TrimEnd('\r').Split('\t')).Where(f => f.Length == 3).ToList();
+            return new ReadPlaylist(rows.FirstOrDefault()?[0] ?? "YouTube", "YouTube",
+                rows.Select(f => new PlaylistTrack(f[2], "", Job.Num(f[1]))).ToList(), false);
         }
         throw new IOException("VidPull can only import Spotify and Apple Music playlists and albums.");
     }

@@ -67,6 +67,8 @@ public class ToolsTests
     public async Task AFreePlaylistComesAsTaggedMp3sInItsOwnFolder()
     {
         await Ready;
+        var read = await PlaylistReader.Read("https://www.youtube.com/playlist?list=PLvidpull0001", CancellationToken.None);
+        Assert.Equal(("Short Clips", "YouTube", 15.0), (read.Name, read.Service, read.Tracks.Sum(t => t.Seconds)));
         var job = new Download("https://www.youtube.com/playlist?list=PLvidpull0001", Format.All[0], true, Folder);
         int started = 0;
         job.PlaylistStarted += () => started++;
