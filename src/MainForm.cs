@@ -877,8 +877,9 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         // Finds whatever tools are already on disk before deciding what is missing.
         Tools.Find();
         // Holds Pump back for the whole setup or update, so no job starts with tools that are
-        // being replaced.
+        // being replaced, and holds the link back so a second setup can't start over this one.
         toolsBusy = true;
+        updateLink.Enabled = false;
         try
         {
             var missing = Tools.Missing();
@@ -936,7 +937,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
             updateLink.Visible = true;
             if (toolsReady) version = await Tools.Version();
         }
-        finally { toolsBusy = false; }
+        finally { toolsBusy = false; updateLink.Enabled = true; }
         // Runs after the finally, so jobs queued during setup start as soon as the tools are
         // usable.
         Pump();

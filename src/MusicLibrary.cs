@@ -119,17 +119,21 @@ internal static class MusicLibrary
                     var tags = new Track(c.Song.Path) // only these are being written, so only these are touched
                     { Title = c.Clean.Title, Artist = c.Clean.Artist, Album = c.Clean.Album };
                     if (!tags.Save()) throw new IOException("Couldn't write the tags.");
+                    // Logged as soon as the tags are written, so undo can put them back even if
+                    // the move below fails; undo moves a file back only when it is at its new path.
+                    done.Add(entry);
+                    File.WriteAllText(log, System.Text.Json.JsonSerializer.Serialize(done));
                 }
                 if (c.NewPath != null) File.Move(c.Song.Path, c.NewPath);
-                done.Add(entry);
+                if (!c.TagsChange) done.Add(entry);
                 // The whole list so far is rewritten after each successful change, so the log on
                 // disk always matches what has been done.
                 File.WriteAllText(log, System.Text.Json.JsonSerializer.Serialize(done));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
             {
-                // A failed change is counted and not logged, and the batch goes on with the next
-                // one.
+                // A failed change is counted, and logged only if its tags were already written,
+                // and the batch goes on with the next one.
                 failed++;
             }
             progress(i + 1);
@@ -151,6 +155,7 @@ internal static class MusicLibrary
         if (log == null) return 0;
         var done = System.Text.Json.JsonSerializer.Deserialize<List<UndoEntry>>(File.ReadAllText(log)) ?? [];
         var back = 0;
+        var left = new List<UndoEntry>();
         foreach (var c in ((IEnumerable<UndoEntry>)done).Reverse()) // last change first, in case a file was moved about within the batch
         {
             try
@@ -163,12 +168,14 @@ internal static class MusicLibrary
                 var tags = new Track(c.OldPath) { Title = c.Title ?? "", Artist = c.Artist ?? "", Album = c.Album ?? "" };
                 // The return value counts entries whose tags were saved, not files moved.
                 if (tags.Save()) back++;
+                else left.Insert(0, c);
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { left.Insert(0, c); }
         }
         // Renaming the log out of the tidy-*.json pattern means the next undo reaches the batch
-        // before it.
-        File.Move(log, log + ".undone", true);
+        // before it; entries that failed stay in it, in their order, for the next undo to retry.
+        if (left.Count > 0) File.WriteAllText(log, System.Text.Json.JsonSerializer.Serialize(left));
+        else File.Move(log, log + ".undone", true);
         return back;
     }
 

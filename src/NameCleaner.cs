@@ -36,8 +36,8 @@ internal static class NameCleaner
     /// </summary>
     private const string VersionWordsPattern = @"\b(?:live|remaster(?:ed)?|remix|mix|edit|version|acoustic|demo|mono|stereo|instrumental|unplugged|session|reprise|single|radio|extended|original|cover|karaoke|slowed|reverb|sped\s+up|bonus|deluxe|from|soundtrack|theme|pt\.?|part|interlude|intro|outro)\b";
     /// <summary>
-    /// Unanchored marker with no word boundaries; FeatWordAnywhere uses it as a plain substring
-    /// test on the title side before Clean appends "(feat. …)".
+    /// Unanchored marker; FeatWordAnywhere adds word edges to it and tests the title side with it
+    /// before Clean appends "(feat. …)", so "Gift" or "Left" holds no marker.
     /// </summary>
     private const string FeatWord = @"(?:feat\.?|ft\.?|featuring|feat:)";
 
@@ -197,7 +197,7 @@ internal static class NameCleaner
     /// the main artist from the features.
     /// </summary>
     private static readonly Regex FeatArtist = new(@"\s+(?:feat\.?|ft\.?|featuring|feat:)\s+", I);
-    private static readonly Regex FeatWordAnywhere = new(FeatWord, I);
+    private static readonly Regex FeatWordAnywhere = new($@"\b{FeatWord}(?!\w)", I);
 
     /// <summary>HTML entities and %XX in filenames: rippers used to write literal entities</summary>
     private static readonly (string Entity, string Char)[] Entities =
@@ -570,7 +570,7 @@ internal static class NameCleaner
 
         // "Prod. by X" / "prod. beats": production credits never title a song
         // and can hold many words
-        if (Regex.IsMatch(v, @"^prod(?:uced)?\.?\s*(?:by\s+)?\S.*$")) return true;
+        if (Regex.IsMatch(v, @"^prod(?:uced)?(?:\.\s*|\s+)(?:by\s+)?\S.*$")) return true;
         // A bare bitrate such as "320k" or "128 kbps".
         if (Regex.IsMatch(v, @"^\d{2,3}\s?k(?:bps|b/s|bit/s|bit)?$")) return true;
 

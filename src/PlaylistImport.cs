@@ -168,7 +168,7 @@ class PlaylistImport(string url, Format format, string folder) : Job(url, format
         else if (got + had > 0) Finish(State.Done, string.Join(" · ", parts));
         else Finish(State.Failed, pausedByYouTube
             ? "YouTube asked this PC to slow down. Try again in a little while."
-            : "None of this playlist's songs could be found on YouTube.");
+            : failed > 0 ? string.Join(" · ", parts) : "None of this playlist's songs could be found on YouTube.");
     }
 
     async Task<string?> Search(PlaylistTrack t)

@@ -42,6 +42,14 @@ public class MusicLibraryTests
         Assert.Equal(1, MusicLibrary.UndoLastTidy());
         Assert.True(File.Exists(messy));
         Assert.Equal("The Lanterns - Blue Horizon (Official Video)", MusicLibrary.Read(messy).Title);
+
+        // A file takes the new name after planning: the rename fails, the new tags are undone.
+        changes = MusicLibrary.PlanTidy([MusicLibrary.Read(messy)], rename: true);
+        File.WriteAllText(tidy, "");
+        Assert.Equal(1, MusicLibrary.ApplyTidy(changes, _ => { }));
+        Assert.Equal("Blue Horizon", MusicLibrary.Read(messy).Title);
+        Assert.Equal(1, MusicLibrary.UndoLastTidy());
+        Assert.Equal("The Lanterns - Blue Horizon (Official Video)", MusicLibrary.Read(messy).Title);
     }
 
     [Fact]
