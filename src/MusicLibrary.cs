@@ -105,6 +105,9 @@ internal static class MusicLibrary
         // file name.
         var log = Path.Combine(UndoFolder, $"tidy-{DateTime.Now:yyyyMMdd-HHmmss}.json");
         var done = new List<UndoEntry>();
+        // The whole list so far is rewritten after each logged change, so the log on disk always
+        // matches what has been done.
+        void Log(UndoEntry entry) { done.Add(entry); File.WriteAllText(log, System.Text.Json.JsonSerializer.Serialize(done)); }
         var failed = 0;
         for (var i = 0; i < changes.Count; i++)
         {
@@ -121,14 +124,10 @@ internal static class MusicLibrary
                     if (!tags.Save()) throw new IOException("Couldn't write the tags.");
                     // Logged as soon as the tags are written, so undo can put them back even if
                     // the move below fails; undo moves a file back only when it is at its new path.
-                    done.Add(entry);
-                    File.WriteAllText(log, System.Text.Json.JsonSerializer.Serialize(done));
+                    Log(entry);
                 }
                 if (c.NewPath != null) File.Move(c.Song.Path, c.NewPath);
-                if (!c.TagsChange) done.Add(entry);
-                // The whole list so far is rewritten after each successful change, so the log on
-                // disk always matches what has been done.
-                File.WriteAllText(log, System.Text.Json.JsonSerializer.Serialize(done));
+                if (!c.TagsChange) Log(entry);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
             {
@@ -167,8 +166,8 @@ internal static class MusicLibrary
                 // Null tags from before the tidy are written back as empty strings.
                 var tags = new Track(c.OldPath) { Title = c.Title ?? "", Artist = c.Artist ?? "", Album = c.Album ?? "" };
                 // The return value counts entries whose tags were saved, not files moved.
-                if (tags.Save()) back++;
-                else left.Insert(0, c);
+                if (!tags.Save()) throw new IOException("Couldn't write the tags.");
+                back++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { left.Insert(0, c); }
         }
