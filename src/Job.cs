@@ -6,7 +6,7 @@ using System.Globalization;
 
 namespace VidPull;
 
-/// <summary>Where a job stands. Waiting and Working are the names the main window uses.</summary>
+/// <summary>Where a job stands.</summary>
 enum State
 {
     Queued,
@@ -15,8 +15,6 @@ enum State
     Failed,
     Canceled,
     Limited,
-    Waiting = Queued,
-    Working = Running,
 }
 
 /// <summary>What today's plan still allows, read when a job's turn comes.</summary>

@@ -166,7 +166,7 @@ class MainForm : Form
 
     /// <summary>
     /// Every job that has a card, finished ones included, in the order added; Pump takes the first
-    /// Waiting one.
+    /// Queued one.
     /// </summary>
     readonly List<Job> queue = [];
     /// <summary>
@@ -595,7 +595,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
     {
         // Installing closes this window and relaunches from the new place, so it is refused while
         // any job is waiting or working.
-        if (queue.Any(d => d.State is State.Waiting or State.Working))
+        if (queue.Any(d => d.State is State.Queued or State.Running))
         {
             Prompt.Show(this, "Finish your downloads first",
                 "VidPull restarts from its new place after installing, "
@@ -793,7 +793,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         // At most one job runs: nothing starts before the tools are ready, while setup or an
         // update is busy, or while a job is already running.
         if (!toolsReady || toolsBusy || running is not null) return;
-        var next = queue.FirstOrDefault(d => d.State == State.Waiting);
+        var next = queue.FirstOrDefault(d => d.State == State.Queued);
         if (next is null) return;
         running = next;
         // The allowance passed is read at the moment this job starts, so a job queued earlier
@@ -801,7 +801,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         await next.Run(new Allowance(License.Licensed,
             License.VideosLeftToday, License.PlaylistsLeftToday));
         running = null;
-        // After each job the next Waiting one is looked for, so the queue drains one job at a time
+        // After each job the next Queued one is looked for, so the queue drains one job at a time
         // until none is waiting.
         Pump();
     }
@@ -1221,7 +1221,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
     void OnClosing(object? sender, FormClosingEventArgs e)
     {
         // Only waiting and working jobs block closing; finished, failed or limited ones don't ask.
-        var active = queue.Where(d => d.State is State.Waiting or State.Working).ToList();
+        var active = queue.Where(d => d.State is State.Queued or State.Running).ToList();
         if (active.Count == 0) return;
 
         var answer = MessageBox.Show(this,

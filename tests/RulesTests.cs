@@ -13,7 +13,7 @@ public class JobRulesTests
         await job.Run(new Allowance(false, 0, 1));
         Assert.Equal(State.Limited, job.State);
         job.Requeue();
-        Assert.Equal(State.Waiting, job.State);
+        Assert.Equal(State.Queued, job.State);
     }
 
     [Fact]
