@@ -1,7 +1,7 @@
 /*
  * Shows one Job as a row and redraws it in Refresh whenever the job raises Changed. A single
  * button changes meaning with the job's state: cancel, retry, unlock, or open the folder. Act
- * sends the press either to the job itself or to events the owning list handles. Layout2 places
+ * sends the press either to the job itself or to events the owning list handles. Arrange places
  * every child by hand from the right edge, so its arithmetic must change together with any new
  * control.
  */
@@ -64,7 +64,7 @@ class DownloadCard : CardPanel
         };
         // A row can always go from the list, minus one that's running or waiting.
         remove.Visible = d.State is State.Done or State.Failed or State.Canceled or State.Limited;
-        Layout2();
+        Arrange();
     }
 
     void Act()
@@ -100,16 +100,16 @@ class DownloadCard : CardPanel
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
-        Layout2();
+        Arrange();
     }
 
-    void Layout2()
+    void Arrange()
     {
         int titleH = title.Font.Height + S(2);
         int statusH = status.Font.Height + S(2);
         // From the top: 12 margin, title, 2 gap, status, 8 gap, 6 for the bar, then 12 margin.
         int h = S(12) + titleH + S(2) + statusH + S(8) + S(6) + S(12);
-        // Setting Height only when it differs avoids re-entering Layout2 through OnResize with no
+        // Setting Height only when it differs avoids re-entering Arrange through OnResize with no
         // change.
         if (Height != h) Height = h;
 
