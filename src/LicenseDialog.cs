@@ -59,7 +59,7 @@ internal class LicenseDialog : Form
         var pitch = new Label
         {
             Text = $"VidPull is free for {License.FreeVideosPerDay} video downloads and {License.FreePlaylistsPerDay} playlist a day " +
-                $"(free playlists save as MP3, up to {200} songs). A license removes the limits for good and lets " +
+                $"(free playlists save as MP3, up to {Download.FreePlaylistMax} songs). A license removes the limits for good and lets " +
                      "playlists save in any format: one payment of $5, no subscription, on up to 3 of your PCs.",
             MaximumSize = new Size(S(400), 0),
             AutoSize = true,

@@ -336,7 +336,7 @@ class MainForm : Form
             urlBox.Text = text.Trim();
             Add();
         };
-installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
+        installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         // The install link is hidden when this copy is already the installed one.
         installLink.Visible = !Installer.RunningInstalled;
 
@@ -361,7 +361,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
     {
         // Three columns: logo, a title block that takes the spare width, and plan text with the
         // unlock link pushed to the right edge.
-        var full = new TableLayoutPanel
+        var header = new TableLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
@@ -369,12 +369,12 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
             BackColor = Theme.Back,
             Padding = new(0, 0, 0, S(14)),
         };
-        full.ColumnStyles.Add(new(SizeType.AutoSize));
-        full.ColumnStyles.Add(new(SizeType.Percent, 100));
-        full.ColumnStyles.Add(new(SizeType.AutoSize));
+        header.ColumnStyles.Add(new(SizeType.AutoSize));
+        header.ColumnStyles.Add(new(SizeType.Percent, 100));
+        header.ColumnStyles.Add(new(SizeType.AutoSize));
 
         // Plan + unlock, on the right of the logo / title block.
-        var units = new FlowLayoutPanel
+        var plan = new FlowLayoutPanel
         {
             FlowDirection = FlowDirection.TopDown,
             AutoSize = true,
@@ -383,8 +383,8 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
             BackColor = Theme.Back,
             Anchor = AnchorStyles.Right,
         };
-        units.Controls.AddRange(new Control[] { planLabel, unlockLink });
-        full.Controls.Add(units, 2, 0);
+        plan.Controls.AddRange(new Control[] { planLabel, unlockLink });
+        header.Controls.Add(plan, 2, 0);
 
         var logo = new PictureBox
         {
@@ -417,10 +417,10 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         };
         text.Controls.AddRange(new Control[] { title, tagline });
 
-        full.Controls.Add(logo, 0, 0);
-        full.Controls.Add(text, 1, 0);
+        header.Controls.Add(logo, 0, 0);
+        header.Controls.Add(text, 1, 0);
 
-        return full;
+        return header;
     }
 
     Control BuildInputCard()
@@ -525,7 +525,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         folderRow.ColumnStyles.Add(new(SizeType.AutoSize));
         folderRow.ColumnStyles.Add(new(SizeType.AutoSize));
         folderRow.ColumnStyles.Add(new(SizeType.AutoSize));
-        var folderHaveLabel = new Label
+        var saveToLabel = new Label
         {
             Text = "Save to",
             AutoSize = true,
@@ -547,7 +547,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         };
         folderLabel.Height = folderLabel.Font.Height + S(4);
         new ToolTip().SetToolTip(folderLabel, "Where downloads are saved");
-        folderRow.Controls.Add(folderHaveLabel, 0, 0);
+        folderRow.Controls.Add(saveToLabel, 0, 0);
         folderRow.Controls.Add(folderLabel, 1, 0);
         folderRow.Controls.Add(change, 2, 0);
         folderRow.Controls.Add(open, 3, 0);
@@ -602,12 +602,12 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
                 + "so let the current downloads finish first.", "OK");
             return false;
         }
-        var ask = "Add VidPull to your Start menu?";
-        var ask2 = "Install VidPull to find it in Start, where you can pin it to Start or the taskbar. "
+        var question = "Add VidPull to your Start menu?";
+        var details = "Install VidPull to find it in Start, where you can pin it to Start or the taskbar. "
               + "It installs just for you, with no admin rights needed, and you can remove it any time from Settings › Apps.";
         // Prompt.Show returns the index of the chosen button; 0 is Install, and anything else,
         // closing the prompt included, counts as a no.
-        if (Prompt.Show(this, ask, ask2, "Install", "Not now") != 0)
+        if (Prompt.Show(this, question, details, "Install", "Not now") != 0)
         {
             // Only the automatic offer records the refusal, so the Start menu link can still be
             // used after declining the offer at startup.
@@ -1058,7 +1058,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
         int total = p.Tracks.Count;
         // A free 250-track playlist keeps 200 tracks, and only their lengths count toward the
         // size.
-        int kept = free ? Math.Min(total, 200) : total;
+        int kept = free ? Math.Min(total, Download.FreePlaylistMax) : total;
 
         var bits = new List<string>();
         // Names over 50 characters keep their first 47, trimmed, plus an ellipsis.
@@ -1071,17 +1071,17 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
             double seconds = p.Tracks.Take(kept).Sum(t => t.Seconds);
             // Bits per second: 278000 for MP3 and 130000 for M4A. An hour of MP3 is 3600 × 278000
             // / 8 = 125,100,000 bytes before Job.Size formats it; an hour of M4A is 58,500,000.
-            double bitrate = format.Mp3 ? 320000.0 * 278 / 320 : 130000;
+            double bitrate = format.Mp3 ? 278000 : 130000;
             // Tracks with no known length add nothing, and with no length at all the size is left
             // out.
             if (seconds > 0)
                 bits.Add("about " + Job.Size(seconds * bitrate / 8) + " as " + (format.Mp3 ? "MP3" : "M4A"));
         }
-        if (free && total > 200)
-            bits.Add($"free playlists stop at the first {200}");
+        if (free && total > Download.FreePlaylistMax)
+            bits.Add($"free playlists stop at the first {Download.FreePlaylistMax}");
         // MaybeMore adds a note that the list may be cut short.
         if (p.MaybeMore)
-            bits.Add($"Spotify shares only the first {100} songs");
+            bits.Add("Spotify shares only the first 100 songs");
         if (free && !chosen.Mp3) bits.Add("free playlists save as MP3");
         if (free && License.PlaylistsLeftToday == 0) bits.Add("today's free playlist is used");
         return string.Join(" · ", bits);
@@ -1212,7 +1212,7 @@ installLink.LinkClicked += (_, _) => OfferInstall(asked: true);
             // MP3 is named only when the format's label says MP3 and ffmpeg is present, otherwise
             // M4A; video shows its height, such as "720p MP4", when one is known.
             var kind = format.Audio
-                ? (format.Label.Contains("MP3") && Tools.HasFfmpeg) ? "MP3" : "M4A"
+                ? (format.Mp3 && Tools.HasFfmpeg) ? "MP3" : "M4A"
                 : (estimate.Height > 0 ? $"{estimate.Height}p MP4" : "MP4");
             bits.Add("about " + Job.Size(estimate.Bytes) + " as " + kind);
         }

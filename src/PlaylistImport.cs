@@ -158,7 +158,7 @@ class PlaylistImport(string url, Format format, string folder) : Job(url, format
         if (!allowance.Licensed && list.Tracks.Count > FreeMax)
             parts.Add($"stopped at the first {FreeMax} of {list.Tracks.Count}");
         if (list.MaybeMore)
-            parts.Add($"Spotify shares only the first {100} songs");
+            parts.Add("Spotify shares only the first 100 songs");
         if (pausedByYouTube)
             parts.Add("YouTube asked for a break: import the same link again later to get the rest");
 
