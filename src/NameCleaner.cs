@@ -36,8 +36,9 @@ internal static class NameCleaner
     /// </summary>
     private const string VersionWordsPattern = @"\b(?:live|remaster(?:ed)?|remix|mix|edit|version|acoustic|demo|mono|stereo|instrumental|unplugged|session|reprise|single|radio|extended|original|cover|karaoke|slowed|reverb|sped\s+up|bonus|deluxe|from|soundtrack|theme|pt\.?|part|interlude|intro|outro)\b";
     /// <summary>
-    /// Unanchored marker; FeatWordAnywhere adds word edges to it and tests the title side with it
-    /// before Clean appends "(feat. …)", so "Gift" or "Left" holds no marker.
+    /// Unanchored marker that every feat pattern here is built around; FeatWordAnywhere adds word
+    /// edges to it and tests the title side with it before Clean appends "(feat. …)", so "Gift" or
+    /// "Left" holds no marker.
     /// </summary>
     private const string FeatWord = @"(?:feat\.?|ft\.?|featuring|feat:)";
 
@@ -186,17 +187,17 @@ internal static class NameCleaner
     /// Captures the names inside "(feat. X)" or "[ft X]". Whitespace must follow the marker, so
     /// "(ft.X)" is not matched.
     /// </summary>
-    private static readonly Regex FeatBracket = new(@"[(\[]\s*(?:feat\.?|ft\.?|featuring|feat:)\s+([^)\]]+?)\s*[)\]]", I);
+    private static readonly Regex FeatBracket = new($@"[(\[]\s*{FeatWord}\s+([^)\]]+?)\s*[)\]]", I);
     /// <summary>
     /// Unbracketed "feat. X" in a title. The lazy capture stops before the next bracket, a spaced
     /// dash or bar, or the end, so "Song feat. X (Live)" captures only "X".
     /// </summary>
-    private static readonly Regex FeatLoose = new(@"\s+(?:feat\.?|ft\.?|featuring|feat:)\s+(.+?)(?=\s*(?:[(\[]|\s[-–|]\s|$))", I);
+    private static readonly Regex FeatLoose = new($@"\s+{FeatWord}\s+(.+?)(?=\s*(?:[(\[]|\s[-–|]\s|$))", I);
     /// <summary>
     /// Locates the marker in an artist string; callers cut at Index and at Index+Length to separate
     /// the main artist from the features.
     /// </summary>
-    private static readonly Regex FeatArtist = new(@"\s+(?:feat\.?|ft\.?|featuring|feat:)\s+", I);
+    private static readonly Regex FeatArtist = new($@"\s+{FeatWord}\s+", I);
     private static readonly Regex FeatWordAnywhere = new($@"\b{FeatWord}(?!\w)", I);
 
     /// <summary>HTML entities and %XX in filenames: rippers used to write literal entities</summary>
@@ -261,19 +262,19 @@ internal static class NameCleaner
         // loses it too. BasicTidy decodes entities and underscores before RemoveNoise looks at
         // words. The pipe tail and track number go only after noise is gone.
         var tidied = BasicTidy(StripExtension(title ?? file));
-        var title2 = RemoveNoise(tidied);
+        var cleaned = RemoveNoise(tidied);
         // "Artist - Song | Channel" keeps only the part before the bar. A spaced dash must come
         // earlier, so "Song | Channel" is left for SplitArtistTitle, where the bar acts as a
         // separator.
-        title2 = PipeTail.Replace(title2, "$1");
-        title2 = StripTrackNumber(title2);
+        cleaned = PipeTail.Replace(cleaned, "$1");
+        cleaned = StripTrackNumber(cleaned);
         // Tests both the tidied text and the raw file; Clean uses it as the last fallback for
         // choosing title-first order.
         var shortBitrate = ShortBitrate.IsMatch(tidied) || ShortBitrate.IsMatch(file);
         // Any bitrate mark in either the tidied title or the tidied file name makes a guessed
         // order unconfident in Clean.
         var bitrate = Bitrate.IsMatch(tidied + " " + BasicTidy(file));
-        return new(title2, tidied, shortBitrate, bitrate, title, file);
+        return new(cleaned, tidied, shortBitrate, bitrate, title, file);
     }
 
     /// <summary>
@@ -397,7 +398,6 @@ internal static class NameCleaner
         }
         else
         {
-            string artist2;
             // With no artist tag, the artist must come from one side of the first dash.
             var split = SplitArtistTitle(title);
             if (split != null)
@@ -413,17 +413,17 @@ internal static class NameCleaner
                 if (sig is null && (titleFirst || prep.Bitrate)) confident = false; // the order is a guess
                 var artistSide = titleFirst ? right : left;
                 var titleSide = titleFirst ? left : right;
-                artist2 = CleanArtist(artistSide);
+                artist = CleanArtist(artistSide);
                 // a feature on the artist side moves to the title, so each
                 // artist keeps one bucket
-                var feat = FeatArtist.Match(artist2);
+                var feat = FeatArtist.Match(artist);
                 if (feat.Success)
                 {
                     // "A feat. B" with title side "Song" gives artist "A" and title "Song (feat.
                     // B)". If the title side already has a feat marker, the features are dropped
                     // rather than added twice.
-                    var features = artist2[(feat.Index + feat.Length)..].Trim();
-                    artist2 = artist2[..feat.Index].Trim();
+                    var features = artist[(feat.Index + feat.Length)..].Trim();
+                    artist = artist[..feat.Index].Trim();
                     title = features.Length > 0 && !FeatWordAnywhere.IsMatch(titleSide)
                         ? titleSide + " (feat. " + features + ")"
                         : titleSide;
@@ -432,13 +432,12 @@ internal static class NameCleaner
                 // A track number can sit at the start of the title side, e.g. "01. Song" from
                 // "Artist - 01. Song"; Prepare only stripped the front of the whole name.
                 title = StripTrackNumber(title);
-                title = StripRepeated(title, artist2, album);
+                title = StripRepeated(title, artist, album);
                 var parts = Dash.Split(title);
                 // A second dash left in the title makes the result unconfident unless the tail is
                 // a version. For example, "A - B - C" gives title "B - C".
                 if (parts.Length > 1 && !VersionWords.IsMatch(string.Join(" ", parts.Skip(1))))
                     confident = false;
-                artist = artist2;
             }
             else
             {
@@ -493,7 +492,7 @@ internal static class NameCleaner
         // doubled so it is taken literally. "&amp;" comes first, so "&amp;#39;" decodes in two
         // steps to an apostrophe.
         foreach (var (entity, ch) in Entities)
-            t = Regex.Replace(t, Regex.Escape(entity), ch.Replace("$", "$$"), RegexOptions.IgnoreCase);
+            t = Regex.Replace(t, Regex.Escape(entity), ch.Replace("$", "$$"), I);
         // spaced bare underscore → pipe ("Song _ Channel"); the rest are word gaps
         t = Regex.Replace(t, @"\s_\s", " | ");
         // After the spaced case, each remaining underscore becomes a space: "My_Song" becomes "My
@@ -666,7 +665,7 @@ internal static class NameCleaner
                 // The lead form needs a separator after the name and may include a feature: "A ft
                 // B - Song" matches "A ft B - ". The tail and trailBy forms only remove a copy at
                 // the very end.
-                var lead = new Regex(@"^" + n + @"(?:\s+(?:feat\.?|ft\.?|featuring|feat:)\s+[^-–|]+?)?\s*(?:[-–—~|:]+)\s*", I);
+                var lead = new Regex(@"^" + n + @"(?:\s+" + FeatWord + @"\s+[^-–|]+?)?\s*(?:[-–—~|:]+)\s*", I);
                 var tail = new Regex(@"\s*(?:[-–—~|]+)\s*" + n + @"\s*$", I);
                 var trailBy = new Regex(@"\s+by\s+" + n + @"\s*$", I);
 
@@ -676,7 +675,7 @@ internal static class NameCleaner
                 // the name and a separator is kept.
                 if (mLead.Success && s.Length > mLead.Value.Length)
                 {
-                    var featureMatch = new Regex(@"\s+(?:feat\.?|ft\.?|featuring|feat:)\s+([^-–|]+?)\s*$", I)
+                    var featureMatch = new Regex(@"\s+" + FeatWord + @"\s+([^-–|]+?)\s*$", I)
                         .Match(mLead.Value.TrimEnd(' ', '-', '–', '—', '~', '|', ':'));
                     s = s[mLead.Value.Length..]; // strip just the leading "ARTIST ft FEATURE" without the separator
                     // The captured feature is re-added as "(feat. X)" unless the remaining title
