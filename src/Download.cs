@@ -234,13 +234,13 @@ class Download : Job
         }
         else if (line.StartsWith("PP|") && line.EndsWith("|started"))
         {
-            string detail = line.Split('|')[1] switch
+            string? detail = line.Split('|')[1] switch
             {
                 "Merger" => "Joining video and audio…",
                 "FFmpegExtractAudio" => "Converting audio…",
                 "EmbedThumbnail" => "Adding cover art…",
                 "FFmpegMetadata" => "Adding details…",
-                _ => null!,
+                _ => null,
             };
             // Post-processors not listed map to null and leave the status text as it was.
             if (detail != null) Set(detail, Overall(1));
