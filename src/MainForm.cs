@@ -1058,7 +1058,9 @@ class MainForm : Form
         int total = p.Tracks.Count;
         // A free 250-track playlist keeps 200 tracks, and only their lengths count toward the
         // size.
-        int kept = free ? Math.Min(total, Download.FreePlaylistMax) : total;
+        // Imports stop at PlaylistImport's cap and YouTube playlists at Download's.
+        int cap = extracted ? PlaylistImport.FreeMax : Download.FreePlaylistMax;
+        int kept = free ? Math.Min(total, cap) : total;
 
         var bits = new List<string>();
         // Names over 50 characters keep their first 47, trimmed, plus an ellipsis.
@@ -1077,8 +1079,8 @@ class MainForm : Form
             if (seconds > 0)
                 bits.Add("about " + Job.Size(seconds * bitrate / 8) + " as " + (format.Mp3 ? "MP3" : "M4A"));
         }
-        if (free && total > Download.FreePlaylistMax)
-            bits.Add($"free playlists stop at the first {Download.FreePlaylistMax}");
+        if (free && total > cap)
+            bits.Add($"free playlists stop at the first {cap}");
         // MaybeMore adds a note that the list may be cut short.
         if (p.MaybeMore)
             bits.Add("Spotify shares only the first 100 songs");
